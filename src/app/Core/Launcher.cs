@@ -122,7 +122,7 @@ public sealed class DirectLogin : IDisposable
     public Process? Game { get; private set; }
 
     /// <summary>Downloads the hash-verified direct client unless it is already present.</summary>
-    public static async Task<string> EnsureClient(Portal portal, string folder, CancellationToken ct)
+    public static async Task<string> EnsureClient(Portal portal, string folder, CancellationToken ct = default)
     {
         if (LanguagePacks.GameRunning()) throw new IOException("game_running");
         var target = Installer.SafePath(folder, "ElriTec-Direct.exe");

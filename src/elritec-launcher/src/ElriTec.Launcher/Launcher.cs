@@ -147,7 +147,7 @@ public class Installer(Portal portal)
         File.Delete(partial);
     }
 
-    public async Task UpdateConnectionFiles(Manifest m, string folder, CancellationToken ct)
+    public async Task UpdateConnectionFiles(Manifest m, string folder, CancellationToken ct = default)
     {
         CheckAncestors(folder);
         string[] files = ["data/clientinfo.xml", "data/luafiles514/lua files/service_korea/ExternalSettings_kr.lub", "data/luafiles514/lua files/service_korea/ExternalSettings_kr_sak.lub"];
@@ -167,7 +167,7 @@ public class Installer(Portal portal)
         }
     }
 
-    public static async Task<bool> HashMatches(string path, string expected, CancellationToken ct)
+    public static async Task<bool> HashMatches(string path, string expected, CancellationToken ct = default)
     {
         if (!File.Exists(path)) return false;
         await using var s = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, 1 << 20, true);
