@@ -1263,7 +1263,7 @@ public partial class MainWindow : Window
             await LanguagePacks.Apply(portal, manifest, prefs.Folder, prefs.GameLanguage, System.Threading.CancellationToken.None, Progress());
             await new Installer(portal).UpdateConnectionFiles(manifest, prefs.Folder);
             using var tcp = new System.Net.Sockets.TcpClient();
-            await tcp.ConnectAsync("203.0.113.10", 6900).WaitAsync(TimeSpan.FromSeconds(4));
+            await tcp.ConnectAsync(portal.GameHost, portal.GamePort).WaitAsync(TimeSpan.FromSeconds(4));
             if (!prefs.GraphicsConfigured)
             {
                 StartGraphics();

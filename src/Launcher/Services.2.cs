@@ -16,12 +16,16 @@ public class Portal : IDisposable
     private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
     public HttpClient Http { get; }
     public string PublicKey { get; }
+    public string GameHost { get; }
+    public int GamePort { get; }
     public string? Token { get; set; }
     public Portal()
     {
         using var resource = Assembly.GetExecutingAssembly().GetManifestResourceStream(Assembly.GetExecutingAssembly().GetManifestResourceNames().Single(x => x.EndsWith("launcher-config.json")))!;
         using var config = JsonDocument.Parse(resource);
         PublicKey = config.RootElement.GetProperty("manifestPublicKey").GetString()!;
+        GameHost = config.RootElement.GetProperty("gameHost").GetString()!;
+        GamePort = config.RootElement.GetProperty("gamePort").GetInt32();
         var apiBase = new Uri(config.RootElement.GetProperty("apiBase").GetString()!);
         if (apiBase.Scheme != "https") throw new InvalidDataException("HTTPS required");
         Http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }) { BaseAddress = apiBase, Timeout = TimeSpan.FromSeconds(25) };

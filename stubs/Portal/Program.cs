@@ -80,12 +80,10 @@ public static class Program
                 downloads[$"languages/v7/{language}/manifest.sig"] = SignatureText(pack);
                 foreach (var (entry, full) in files) downloads[$"languages/v7/{language}/files/{entry.Path}"] = full;
             }
+            // Served for both languages, with no files where voices/<language>/ holds none, as every language apply reads it.
             var voices = Files(Path.Combine(content, "voices", language));
-            if (voices.Count > 0)
-            {
-                downloads[$"voices/v1/{language}.json"] = Envelope(new { kind = "elritec-quest-voices", revision = 1, language, clientExeSha256 = exeHash, files = voices.Select(f => f.Entry) });
-                foreach (var (entry, full) in voices) downloads[$"voices/v1/files/{entry.Sha256}.wav"] = full;
-            }
+            downloads[$"voices/v1/{language}.json"] = Envelope(new { kind = "elritec-quest-voices", revision = 1, language, clientExeSha256 = exeHash, files = voices.Select(f => f.Entry) });
+            foreach (var (entry, full) in voices) downloads[$"voices/v1/files/{entry.Sha256}.wav"] = full;
         }
         var maps = Files(Path.Combine(content, "maps"));
         if (maps.Count > 0)

@@ -44,12 +44,13 @@ public class PortalJobTests
     }
 
     [Fact]
-    public async Task Install_writes_every_file_and_refuses_a_folder_that_is_not_empty()
+    public async Task Install_writes_every_file_applies_English_and_refuses_a_folder_that_is_not_empty()
     {
         await using var standIn = await new StandIn().Start();
         var portal = standIn.Portal();
         var (manifest, folder) = await Installed(standIn, portal);
-        await new Installer(portal).Verify(manifest, folder, new Reports<Transfer>(), default);
+        var localized = await LanguagePacks.Apply(portal, manifest, folder, "en", default);
+        await new Installer(portal).Verify(localized, folder, new Reports<Transfer>(), default);
         Assert.Equal("folder_not_empty", await Fails<IOException>(() => new Installer(portal).Install(manifest, folder, new Reports<Transfer>(), default)));
     }
 
