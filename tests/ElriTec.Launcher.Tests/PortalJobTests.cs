@@ -192,5 +192,14 @@ public class PortalJobTests
             Assert.Equal(HttpStatusCode.NotFound, other.StatusCode);
         }
         Assert.Equal(originals, new[] { File.ReadAllBytes(text), File.ReadAllBytes(table) });
+        using (var rejected = new DonationBridge(folder, () => Task.FromResult(new WebLink("rejected"))))
+        {
+            using var http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }) { Timeout = TimeSpan.FromSeconds(20) };
+            for (var request = 0; request < 2; request++)
+            {
+                using var fallback = await http.GetAsync(rejected.LocalUrl);
+                Assert.Equal("https://game.example/donate/", fallback.Headers.Location!.OriginalString);
+            }
+        }
     }
 }

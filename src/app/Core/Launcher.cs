@@ -362,7 +362,7 @@ public sealed class DonationBridge : IDisposable
         timeout.CancelAfter(TimeSpan.FromSeconds(10));
         try
         {
-            using var stream = client.GetStream();
+            var stream = client.GetStream(); // left open for the fallback below; closed with the client
             var bytes = new List<byte>();
             var one = new byte[1];
             while (bytes.Count < 8192)
@@ -384,7 +384,8 @@ public sealed class DonationBridge : IDisposable
                 : await WriteAuthorized(timeout.Token);
             await stream.WriteAsync(Encoding.ASCII.GetBytes(response), timeout.Token);
         }
-        catch (Exception ex) when (ex is IOException or SocketException or OperationCanceledException or TimeoutException or InvalidOperationException)
+        catch (Exception ex) when (ex is IOException or SocketException or OperationCanceledException or TimeoutException or InvalidOperationException
+            or HttpRequestException or InvalidDataException or System.Text.Json.JsonException)
         {
             try
             {
