@@ -27,10 +27,10 @@ public partial class App : System.Windows.Application
             Shutdown(WindowsInstallation.PrepareDefaultFolder(preparedFolder));
             return;
         }
-        if (e.Args is ["--apply-launcher-update", var installer])
+        if (e.Args is ["--apply-launcher-update", var updateStage])
         {
             ShutdownMode = ShutdownMode.OnExplicitShutdown;
-            Shutdown(await SelfUpdater.Apply(installer));
+            Shutdown(await SelfUpdater.Apply(updateStage));
             return;
         }
         var directStart = e.Args.Length == 0;
@@ -51,11 +51,11 @@ public partial class App : System.Windows.Application
 
         var window = new MainWindow { UpdateRecovered = e.Args.Contains("--launcher-update-failed") };
         MainWindow = window;
-        if (e.Args is ["--launcher-update-health", var expectedVersion2])
+        if (e.Args is ["--launcher-update-health", var stage])
         {
             window.ContentRendered += (_, _) =>
             {
-                try { SelfUpdater.Acknowledge(expectedVersion2); } catch { Shutdown(2); }
+                try { SelfUpdater.Acknowledge(stage); } catch { Shutdown(2); }
             };
         }
         window.Show();
@@ -381,7 +381,7 @@ public sealed class DonationBridge : IDisposable
                     !l.Equals("Sec-Fetch-Dest: document", StringComparison.OrdinalIgnoreCase))) exactMethod = false;
             var response = !exactMethod || !exactHost
                 ? "HTTP/1.1 404 Not Found\r\nContent-Length: 0\r\nConnection: close\r\n\r\n"
-                : await WriteAuthorized(timeout.Token);
+                : await AuthorizedRedirect(timeout.Token);
             await stream.WriteAsync(Encoding.ASCII.GetBytes(response), timeout.Token);
         }
         catch (Exception ex) when (ex is IOException or SocketException or OperationCanceledException or TimeoutException or InvalidOperationException
@@ -396,7 +396,7 @@ public sealed class DonationBridge : IDisposable
         }
     }
 
-    private async Task<string> WriteAuthorized(CancellationToken ct)
+    private async Task<string> AuthorizedRedirect(CancellationToken ct)
     {
         var code = await issue().WaitAsync(ct);
         if (!Regex.IsMatch(code.Code, "^[A-Za-z0-9_-]{43}$")) throw new InvalidDataException("web_link_invalid");

@@ -10,8 +10,6 @@ namespace ElriTec.Launcher;
 
 public class Installer(Portal portal)
 {
-    private readonly Portal ha = portal;
-
     public static Manifest ParseManifest(byte[] bytes, byte[] signature, string key)
     {
         using var rsa = RSA.Create();
@@ -65,7 +63,7 @@ public class Installer(Portal portal)
         {
             using var request = new HttpRequestMessage(HttpMethod.Get, "/downloads/" + m.Package);
             if (existing > 0) request.Headers.Range = new(existing, null);
-            using var response = await ha.Http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, ct);
+            using var response = await portal.Http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, ct);
             response.EnsureSuccessStatusCode();
             if (response.StatusCode == HttpStatusCode.PartialContent)
             {
@@ -158,7 +156,7 @@ public class Installer(Portal portal)
             var dest = SafePath(folder, rel); CheckAncestors(Path.GetDirectoryName(dest)!);
             if (File.Exists(dest) && (File.GetAttributes(dest) & FileAttributes.ReparsePoint) != 0) throw new IOException("unsafe_path");
             if (await HashMatches(dest, f.Sha256, ct)) continue;
-            var bytes = await ha.Http.GetByteArrayAsync("/downloads/public-v2/files/" + string.Join('/', rel.Split('/').Select(Uri.EscapeDataString)) + "?sha256=" + f.Sha256, ct);
+            var bytes = await portal.Http.GetByteArrayAsync("/downloads/public-v2/files/" + string.Join('/', rel.Split('/').Select(Uri.EscapeDataString)) + "?sha256=" + f.Sha256, ct);
             if (bytes.Length != f.Size || !Convert.ToHexString(SHA256.HashData(bytes)).Equals(f.Sha256, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("connection_file_hash");
             Directory.CreateDirectory(Path.GetDirectoryName(dest)!);
             var temp = dest + "." + Guid.NewGuid().ToString("N") + ".tmp";
