@@ -128,7 +128,7 @@ public sealed class DirectLogin : IDisposable
         var target = Installer.SafePath(folder, "ElriTec-Direct.exe");
         Installer.CheckAncestors(target);
         if (await Installer.HashMatches(target, ClientHash, ct)) return target;
-        using var response = await portal.Http.GetAsync("/downloads/client-components/c2a466807728a6eb64f3b7b04a732f5e0cf6128ece145ce081e3a5ab0ac5d6de.exe",
+        using var response = await portal.Http.GetAsync($"/downloads/client-components/{ClientHash}.exe",
             HttpCompletionOption.ResponseHeadersRead, ct);
         response.EnsureSuccessStatusCode();
         if (response.Content.Headers.ContentLength is { } length && length != ClientSize)
@@ -305,19 +305,18 @@ public sealed class DonationBridge : IDisposable
 
     internal static byte[] Rewrite(byte[] input, bool csv, string url)
     {
-        const string original = OriginalUrl;
         var text = Encoding.Latin1.GetString(input); // preserve every non-target byte 1:1
         var changed = 0;
         if (csv)
         {
             // The second column of each row is base64; only rows that decode to
             // the original link, optionally with a trailing '#', are replaced.
-            text = System.Text.RegularExpressions.Regex.Replace(text, @"(?m)^([^,\r\n]+),([^,\r\n]+)", match =>
+            text = Regex.Replace(text, @"(?m)^([^,\r\n]+),([^,\r\n]+)", match =>
             {
                 string decoded;
                 try { decoded = Encoding.Latin1.GetString(Convert.FromBase64String(match.Groups[2].Value)); }
                 catch (FormatException) { return match.Value; }
-                if (decoded != original && decoded != "https://rathena.org/board/clients/donations/#") return match.Value;
+                if (decoded != OriginalUrl && decoded != OriginalUrl + "#") return match.Value;
                 changed++;
                 return match.Groups[1].Value + "," + Convert.ToBase64String(Encoding.ASCII.GetBytes(
                     url + (decoded.EndsWith('#') ? "#" : "")));
@@ -325,8 +324,8 @@ public sealed class DonationBridge : IDisposable
         }
         else
         {
-            changed = System.Text.RegularExpressions.Regex.Matches(text, System.Text.RegularExpressions.Regex.Escape(original)).Count;
-            text = text.Replace(original, url);
+            changed = Regex.Matches(text, Regex.Escape(OriginalUrl)).Count;
+            text = text.Replace(OriginalUrl, url);
         }
         if (changed != 1) throw new InvalidDataException("donation_link_missing");
         return Encoding.Latin1.GetBytes(text);

@@ -51,7 +51,7 @@ public static class LanguagePacks
         Installer.CheckAncestors(folder); var url = $"/downloads/languages/v7/{language}/";
         var bytes = await FreshDownloads.Get(portal.Http, $"{url}manifest.json", ct);
         if (bytes.Length > 32_000) throw new InvalidDataException("language_manifest");
-        var signature = Convert.FromBase64String(System.Text.Encoding.ASCII.GetString(await FreshDownloads.Get(portal.Http, $"{url}manifest.sig", ct)).Trim());
+        var signature = Convert.FromBase64String(Encoding.ASCII.GetString(await FreshDownloads.Get(portal.Http, $"{url}manifest.sig", ct)).Trim());
         var pack = Parse(bytes, signature, portal.PublicKey, language, basis.Files.Single(f => f.Path == "ElriTec-Client.exe").Sha256);
         var staged = new List<(string, byte[])>();
         foreach (var f in pack.Files)

@@ -36,16 +36,16 @@ public partial class MainWindow : Window
     private bool waitingForLauncherUpdate;
     private int updateGeneration;
     private string updateState = "idle";
-    private System.Threading.CancellationTokenSource? updateCheckCancellation;
-    private System.Threading.Tasks.Task? updateCheckTask;
+    private CancellationTokenSource? updateCheckCancellation;
+    private Task? updateCheckTask;
     private DateTime nextUpdateCheck = DateTime.MinValue;
-    private readonly System.Threading.CancellationTokenSource updateLifetime = new();
+    private readonly CancellationTokenSource updateLifetime = new();
     private int updatePercent;
     private QuestVoiceBridge? questVoice;
     private DirectLogin? directLogin;
     private User? user;
     private Manifest? manifest;
-    private System.Threading.CancellationTokenSource? operation;
+    private CancellationTokenSource? operation;
     private bool installed, busy, checking, closing, discovering;
 
     private bool HasMasterSession => masterView is not null && !string.IsNullOrEmpty(masterPortal.Token);
@@ -236,7 +236,7 @@ public partial class MainWindow : Window
             returnPending = false;
             ShowLauncherAfterGame();
         };
-        Microsoft.Win32.SystemEvents.DisplaySettingsChanged += DisplayChanged;
+        SystemEvents.DisplaySettingsChanged += DisplayChanged;
     }
 
     private void DisplayChanged(object? sender, EventArgs e)
@@ -458,7 +458,7 @@ public partial class MainWindow : Window
         donationBridge = null;
         directLogin?.Dispose();
         directLogin = null;
-        Microsoft.Win32.SystemEvents.DisplaySettingsChanged -= DisplayChanged;
+        SystemEvents.DisplaySettingsChanged -= DisplayChanged;
         returnTimer.Stop();
         StopAmbientEffects();
         if (activeGame is not null)
@@ -567,7 +567,7 @@ public partial class MainWindow : Window
     private async Task CheckLauncherUpdateCore()
     {
         var generation = ++updateGeneration;
-        using var cancellation = System.Threading.CancellationTokenSource.CreateLinkedTokenSource(updateLifetime.Token);
+        using var cancellation = CancellationTokenSource.CreateLinkedTokenSource(updateLifetime.Token);
         updateCheckCancellation = cancellation;
         updateChecking = true;
         updateState = "checking";
@@ -827,7 +827,7 @@ public partial class MainWindow : Window
             if (installed && !LanguagePacks.GameRunning())
             {
                 await new Installer(portal).UpdateConnectionFiles(manifest, prefs.Folder);
-                await LanguagePacks.Apply(portal, manifest, prefs.Folder, prefs.GameLanguage, System.Threading.CancellationToken.None, Progress());
+                await LanguagePacks.Apply(portal, manifest, prefs.Folder, prefs.GameLanguage, CancellationToken.None, Progress());
             }
             Ready();
         }
@@ -1260,7 +1260,7 @@ public partial class MainWindow : Window
             {
                 throw new IOException("game_running");
             }
-            await LanguagePacks.Apply(portal, manifest, prefs.Folder, prefs.GameLanguage, System.Threading.CancellationToken.None, Progress());
+            await LanguagePacks.Apply(portal, manifest, prefs.Folder, prefs.GameLanguage, CancellationToken.None, Progress());
             await new Installer(portal).UpdateConnectionFiles(manifest, prefs.Folder);
             using var tcp = new System.Net.Sockets.TcpClient();
             await tcp.ConnectAsync(portal.GameHost, portal.GamePort).WaitAsync(TimeSpan.FromSeconds(4));
@@ -1358,7 +1358,7 @@ public partial class MainWindow : Window
             InstallStatus.Text = p.Total > 1 ? $"{stage} · {p.Done / 1_000_000.0:0.0} / {p.Total / 1_000_000.0:0.0} MB" : stage;
         });
 
-    private async Task Run(Func<System.Threading.CancellationToken, Task> action)
+    private async Task Run(Func<CancellationToken, Task> action)
     {
         if (busy || discovering)
         {

@@ -39,11 +39,11 @@ public class Preferences
         Directory.CreateDirectory(Root);
         var path = Path.Combine(Root, "session.bin");
         if (token == null) File.Delete(path);
-        else File.WriteAllBytes(path, System.Security.Cryptography.ProtectedData.Protect(Encoding.UTF8.GetBytes(token), null, DataProtectionScope.CurrentUser));
+        else File.WriteAllBytes(path, ProtectedData.Protect(Encoding.UTF8.GetBytes(token), null, DataProtectionScope.CurrentUser));
     }
     public static string? LoadToken()
     {
-        try { return Encoding.UTF8.GetString(System.Security.Cryptography.ProtectedData.Unprotect(File.ReadAllBytes(Path.Combine(Root, "session.bin")), null, DataProtectionScope.CurrentUser)); }
+        try { return Encoding.UTF8.GetString(ProtectedData.Unprotect(File.ReadAllBytes(Path.Combine(Root, "session.bin")), null, DataProtectionScope.CurrentUser)); }
         catch { return null; }
     }
 
@@ -57,13 +57,13 @@ public class Preferences
             return;
         }
         var temp = path + ".tmp";
-        File.WriteAllBytes(temp, System.Security.Cryptography.ProtectedData.Protect(Encoding.UTF8.GetBytes(token), null, DataProtectionScope.CurrentUser));
+        File.WriteAllBytes(temp, ProtectedData.Protect(Encoding.UTF8.GetBytes(token), null, DataProtectionScope.CurrentUser));
         File.Move(temp, path, true);
     }
 
     public static string? LoadMasterToken()
     {
-        try { return Encoding.UTF8.GetString(System.Security.Cryptography.ProtectedData.Unprotect(File.ReadAllBytes(Path.Combine(Root, "master-session.bin")), null, DataProtectionScope.CurrentUser)); }
+        try { return Encoding.UTF8.GetString(ProtectedData.Unprotect(File.ReadAllBytes(Path.Combine(Root, "master-session.bin")), null, DataProtectionScope.CurrentUser)); }
         catch { return null; }
     }
 }
