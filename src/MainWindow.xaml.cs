@@ -46,7 +46,7 @@ public partial class MainWindow : Window
     private User? user;
     private Manifest? manifest;
     private CancellationTokenSource? operation;
-    private bool installed, busy, checking, closing, discovering;
+    private bool installed, busy, checking, closing, discovering, discoveryFailed;
 
     private bool HasMasterSession => masterView is not null && !string.IsNullOrEmpty(masterPortal.Token);
     private bool AccountLocked => busy || discovering || changingAccount || LanguagePacks.GameRunning();
@@ -497,6 +497,10 @@ public partial class MainWindow : Window
         {
             return;
         }
+        else if (discoveryFailed && manifest is null)
+        {
+            PlayButton.Content = T("ERNEUT PRÜFEN  ↻", "CHECK AGAIN  ↻");
+        }
         else
         {
             PlayButton.Content = installed ? T("SPIELEN  →", "PLAY  →") : T("INSTALLIEREN  ↓", "INSTALL  ↓");
@@ -834,7 +838,7 @@ public partial class MainWindow : Window
         catch
         {
             InstallStatus.Text = T("Downloadserver wird vorbereitet. Erneut versuchen ist möglich.", "Download server is being prepared. You can retry shortly.");
-            PlayButton.Content = T("ERNEUT PRÜFEN  ↻", "CHECK AGAIN  ↻");
+            discoveryFailed = true;
         }
         finally
         {

@@ -238,7 +238,9 @@ public static class SelfUpdater
             while (DateTime.UtcNow < until)
             {
                 string ack = Path.Combine(stage, "healthy.txt");
-                if (File.Exists(ack) && await File.ReadAllTextAsync(ack) == release.Version && !restarted.HasExited) { healthy = true; break; }
+                string? acknowledged = null;
+                try { if (File.Exists(ack)) acknowledged = await File.ReadAllTextAsync(ack); } catch (IOException) { } // still being written by the new launcher
+                if (acknowledged == release.Version && !restarted.HasExited) { healthy = true; break; }
                 if (restarted.HasExited) break;
                 await Task.Delay(250);
             }
